@@ -1,0 +1,10 @@
+using System.Net;
+
+public class Netmark
+{
+    public string Mark;
+    public IPAddress IP;
+    public uint Address;
+    public int Mask;
+    public uint Offset;
+}

@@ -1,0 +1,40 @@
+using System;
+
+namespace Alnedex.DNS.Server.Core
+{
+    #region Answers
+
+    public class Answer
+    {
+        public string DomainName;
+        public DNS_TYPE Type;
+        public DNS_CLASS Class;
+        public uint TTL;
+    }
+    public class TXTAnswer : Answer
+    {
+        public int DataLength;
+        public string Text;
+    }
+    public class GeneralAnswer : Answer
+    {
+        public byte[] Data;
+    }
+    public class AAnswer : Answer
+    {
+        public uint DataLength;
+        public uint Address;
+    }
+    public class SoAAnswer : Answer
+    {
+        public uint DataLength;
+        public string Primary;
+        public string Authority;
+        public uint SN;
+        public uint Refresh;
+        public uint Retry;
+        public uint Expire;
+        public uint DefaultTtl;
+    }
+    #endregion
+}

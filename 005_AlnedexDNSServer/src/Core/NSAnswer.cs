@@ -1,0 +1,10 @@
+using Alnedex.DNS.Server.Data.ZoneData;
+
+namespace Alnedex.DNS.Server.Core
+{
+    public class NSAnswer : Answer
+    {
+        public int DataLength;
+        public string NS;
+    }
+}
