@@ -26,7 +26,7 @@ public partial class General_TemplatePage : System.Web.UI.MasterPage, Alnedex.We
         using (new LogicControl())
         {
             // Only signed-in users are checked; anonymous visitors skip IsAdmin entirely.
-            if (this.us.State == Alnedex.Web.Controls.LoginState.LoggedIn)
+            if (this.us.State == Alnedex.Web.Controls.LoginState.Login)
             {
                 // The result is discarded, so only side effects of IsAdmin matter here.
                 SysHelper.IsAdmin(this.us);

@@ -6,7 +6,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 using Alnedex.DNS.Server.Core;
-using Alnedex.DNS.Server.Data.ZoneData;
+using static Alnedex.DNS.Server.Data.ZoneData;
 using Alnedex.DNS.Server.Common;
 using System.Collections;
 using System.Net;
@@ -25,8 +25,8 @@ namespace Alnedex.DNS.Server {
         public DNSQuery(GBC _g) {
             g = _g;
             g.OnInputTextMessage += new MyAlnedex.OutputTextMessageHandler(g_OnInputTextMessage);
-            // The configured forwarding setting only seeds this flag; DoQuery and the
-            // RecursionAvailable bit read the configuration value directly, not this field.
+            // The configured forwarding setting seeds this flag, which DoQuery reads; the
+            // RecursionAvailable bit reads the configuration value.
             EnableForward = SmString.StringToBool(SmString.FixNullString(g.configure.server_setting_forwarding));
             switchForward(EnableForward);
         }
@@ -75,11 +75,11 @@ namespace Alnedex.DNS.Server {
 
                 string topDomain = getTopLevelDomain(g.memoryData.TopLevel, questions.Questions[0].DomainName);
                 // A name whose zone is not stored is handed to the upstream resolver as the raw
-                // request bytes, but only when forwarding is configured on; otherwise it continues
+                // request bytes, but only when forwarding is on; otherwise it continues
                 // locally and ends as NXDOMAIN unless it matches a built-in TXT name.
                 bool existedTopDomain = checkDomain(ref questions.Questions[0].DomainName, ref topDomain);
                 if (!existedTopDomain) {
-                    if (g.configure.server_setting_forwarding) return g.recursion.RecursionQuery(rawData);
+                    if (EnableForward) return g.recursion.RecursionQuery(rawData);
                 }
 
                 // Zone transfer takes its own path only when queryAuthority is false; with it set,

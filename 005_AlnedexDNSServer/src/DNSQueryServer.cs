@@ -3,7 +3,7 @@ using System.Windows.Forms;
 using System.Net.Sockets;
 using Alnedex.DNS.Server.Core;
 using Alnedex.DNS.Server.Data;
-using Alnedex.DNS.Server.Data.ZoneData;
+using static Alnedex.DNS.Server.Data.ZoneData;
 
 namespace Alnedex.DNS.Server
 {

@@ -25,16 +25,5 @@ namespace Alnedex.DNS.Server.Core
         public uint DataLength;
         public uint Address;
     }
-    public class SoAAnswer : Answer
-    {
-        public uint DataLength;
-        public string Primary;
-        public string Authority;
-        public uint SN;
-        public uint Refresh;
-        public uint Retry;
-        public uint Expire;
-        public uint DefaultTtl;
-    }
     #endregion
 }

@@ -1,4 +1,4 @@
-using Alnedex.DNS.Server.Data.ZoneData;
+using static Alnedex.DNS.Server.Data.ZoneData;
 
 namespace Alnedex.DNS.Server.Core
 {

@@ -177,7 +177,7 @@ namespace Alnedex.DNS.Server.Core
         /// Appends a question as name, type and class; the name is written without a closing zero
         /// byte.
         /// </summary>
-        public void AddQuestion(string domain, global::DNS_TYPE ptype, Alnedex.DNS.Server.Common.DNS_CLASS pclass)
+        public void AddQuestion(string domain, global::DNS_TYPE ptype, DNS_CLASS pclass)
         {
             CopyAppend(ref array, makeStringData(domain));
             CopyAppend(ref array, makeInt16Data((UInt16)ptype));
@@ -191,7 +191,7 @@ namespace Alnedex.DNS.Server.Core
         /// RDLENGTH comes from the parsed address, 4 bytes for IPv4 or 16 for IPv6, so it always
         /// matches the data that follows.
         /// </summary>
-        public void AddAnswer_IPData(string domain, global::DNS_TYPE ptype, Alnedex.DNS.Server.Common.DNS_CLASS pclass, int ttl, string data)
+        public void AddAnswer_IPData(string domain, global::DNS_TYPE ptype, DNS_CLASS pclass, int ttl, string data)
         {
             CopyAppend(ref array, makeStringData(domain));
             CopyAppend(ref array, makeInt16Data((UInt16)ptype));
@@ -202,7 +202,7 @@ namespace Alnedex.DNS.Server.Core
             CopyAppend(ref array, Raw_Bytes);
             this.Answers += 1;
         }
-        public void AddAnswer_IPv6Data(string domain, global::DNS_TYPE ptype, Alnedex.DNS.Server.Common.DNS_CLASS pclass, int ttl, string data)
+        public void AddAnswer_IPv6Data(string domain, global::DNS_TYPE ptype, DNS_CLASS pclass, int ttl, string data)
         {
             CopyAppend(ref array, makeStringData(domain));
             CopyAppend(ref array, makeInt16Data((UInt16)ptype));
@@ -214,7 +214,7 @@ namespace Alnedex.DNS.Server.Core
             CopyAppend(ref array, makeIPData(data));
             this.Answers += 1;
         }
-        public void AddAnswer_MXData(string domain, global::DNS_TYPE ptype, Alnedex.DNS.Server.Common.DNS_CLASS pclass, int ttl, int mxlevel, string data)
+        public void AddAnswer_MXData(string domain, global::DNS_TYPE ptype, DNS_CLASS pclass, int ttl, int mxlevel, string data)
         {
             CopyAppend(ref array, makeStringData(domain));
             CopyAppend(ref array, makeInt16Data((UInt16)ptype));
@@ -228,7 +228,7 @@ namespace Alnedex.DNS.Server.Core
             CopyAppend(ref array, FqdnBytes);
             this.Answers += 1;
         }
-        public void AddAnswer_FQDNData(string domain, global::DNS_TYPE ptype, Alnedex.DNS.Server.Common.DNS_CLASS pclass, int ttl, string data)
+        public void AddAnswer_FQDNData(string domain, global::DNS_TYPE ptype, DNS_CLASS pclass, int ttl, string data)
         {
             CopyAppend(ref array, makeStringData(domain));
             CopyAppend(ref array, makeInt16Data((UInt16)ptype));
@@ -240,7 +240,7 @@ namespace Alnedex.DNS.Server.Core
             this.Answers += 1;
         }
         public void AddAnswer_SOAData(string domain,
-            global::DNS_TYPE ptype, Alnedex.DNS.Server.Common.DNS_CLASS pclass, int ttl,
+            global::DNS_TYPE ptype, DNS_CLASS pclass, int ttl,
             string primary, string authority, int sn, int refresh, int retry, int expire, int defaultTtl)
         {
             CopyAppend(ref array, makeStringData(domain));
@@ -267,7 +267,7 @@ namespace Alnedex.DNS.Server.Core
         /// answer count.
         /// </summary>
         public void AddAuthority_SOAData(string domain,
-            global::DNS_TYPE ptype, Alnedex.DNS.Server.Common.DNS_CLASS pclass, int ttl,
+            global::DNS_TYPE ptype, DNS_CLASS pclass, int ttl,
             string primary, string authority, int sn, int refresh, int retry, int expire, int minTTL)
         {
             CopyAppend(ref array, makeStringData(domain));
@@ -289,7 +289,7 @@ namespace Alnedex.DNS.Server.Core
         /// TXT data is one character-string: a length byte then the text, so text longer than 255
         /// characters wraps the length byte.
         /// </summary>
-        public void AddAnswer_TXTData(string domain, global::DNS_TYPE ptype, Alnedex.DNS.Server.Common.DNS_CLASS pclass, int ttl, string data)
+        public void AddAnswer_TXTData(string domain, global::DNS_TYPE ptype, DNS_CLASS pclass, int ttl, string data)
         {
             CopyAppend(ref array, makeStringData(domain));
             CopyAppend(ref array, makeInt16Data((UInt16)ptype));

@@ -1,5 +1,5 @@
 using Alnedex.DNS.Server.Core;
-using Alnedex.DNS.Server.Data.ZoneData;
+using static Alnedex.DNS.Server.Data.ZoneData;
 
 namespace Alnedex.DNS.Server.DNSQuerys
 {

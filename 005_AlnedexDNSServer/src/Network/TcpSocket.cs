@@ -21,6 +21,7 @@ namespace Alnedex.DNS.Server.Network
             catch (Exception ex) { g.onOutputText("[tcp] tcp socket bind error...(" + ex.Message + ")", -1); return; }
 
             socketv6 = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
+            socketv6.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, true);
             IPEndPoint socketendv6 = new IPEndPoint(IPAddress.IPv6Any, 53);
             g.onOutputText("[tcp] tcp socket bind endpoint:" + socketendv6.ToString(), 1);
             try { socketv6.Bind(socketendv6); }
@@ -58,6 +59,7 @@ namespace Alnedex.DNS.Server.Network
                     Socket clientSocket = listenSocket.EndAccept(ia);
                     SocketObject so = new SocketObject(new byte[512], listenSocket.AddressFamily);
                     so.Socket = clientSocket;
+                    so.EndPoint = clientSocket.RemoteEndPoint;
                     clientSocket.BeginReceive(so.Buffer, 0, so.Buffer.Length, SocketFlags.None, recvAsyncCallBack, so);
                 }
                 catch { }

@@ -4,7 +4,7 @@ using System.Net;
 using System.Threading;
 using System.Web;
 using Alnedex.DNS.Server.Core;
-using Alnedex.DNS.Server.Data.ZoneData;
+using static Alnedex.DNS.Server.Data.ZoneData;
 using System.Text;
 namespace Alnedex.DNS.Server.Utilities
 {

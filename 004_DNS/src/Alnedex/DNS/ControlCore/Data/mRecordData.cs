@@ -36,7 +36,7 @@ namespace Alnedex.DNS.ControlCore.Data
             newRecord["value"] = value;
             newRecord["netmark"] = netmark;
             newRecord["ttl"] = ttl;
-            // State is stored as the lower-case enum name, for example "enabled" for ENABLED.
+            // State is stored as the lower-case enum name, for example "ok" for OK, the state the DNS server answers.
             newRecord["state"] = state.ToString().ToLower();
             newRecord["flag"] = flag;
             if (domainParams != null) foreach (BsonElement be in domainParams)  newRecord[be.Name] = be.Value;
