@@ -12,7 +12,11 @@ public class DnsServerTests : IClassFixture<DnsServerFixture>
 {
     private readonly DnsServerFixture server;
 
-    public DnsServerTests(DnsServerFixture server) { this.server = server; }
+    public DnsServerTests(DnsServerFixture server)
+    {
+        this.server = server;
+        Environment.SetEnvironmentVariable("MONGO_STANDIN_DIR", server.DataDir);
+    }
 
     private static string Short(string args) { return DnsServerFixture.Dig("+short " + args).Trim(); }
 
@@ -153,6 +157,46 @@ public class DnsServerTests : IClassFixture<DnsServerFixture>
         Assert.Contains("apitype=system&action=reportmessage", post);
         Assert.Contains("content=(udp)127.0.0.1=>www.example.com.(TYPE_A)", post);
         Assert.DoesNotContain("mail.example.com", post);
+    }
+}
+
+public class ControlCoreToDnsServerTests : IClassFixture<DnsServerFixture>
+{
+    private readonly DnsServerFixture server;
+
+    public ControlCoreToDnsServerTests(DnsServerFixture server)
+    {
+        this.server = server;
+        Environment.SetEnvironmentVariable("MONGO_STANDIN_DIR", server.DataDir);
+    }
+
+    [Fact]
+    public void RecordWrittenByTheControlCoreIsAnsweredAfterReloadAll()
+    {
+        using (LogicControl logic = new LogicControl())
+        using (Alnedex.DNS.ControlCore.Data.Mongo mongo = new Alnedex.DNS.ControlCore.Data.Mongo())
+        {
+            Alnedex.DNS.ControlCore.Data.DomainData domains = new Alnedex.DNS.ControlCore.Data.DomainData();
+            domains.SetMongo(mongo);
+            domains.AddTopLevelDomain("org.");
+            Alnedex.DNS.ControlCore.Data.mDomainData zones = new Alnedex.DNS.ControlCore.Data.mDomainData();
+            zones.SetMongo(mongo);
+            zones.AddDomain("joined.org.", "u", new[] { "127.0.0.1" });
+            Alnedex.DNS.ControlCore.Data.mRecordData records = new Alnedex.DNS.ControlCore.Data.mRecordData();
+            records.SetMongo(mongo);
+            records.AddRecord("@", "joined.org.", DNS_TYPE.TYPE_SOA, "default", "ns1.joined.org.", 600, Alnedex.DNS.ControlCore.RECORD_STATE_TYPE.OK, new BsonDocument { { "primary", "ns1.joined.org." }, { "authority", "admin.joined.org." }, { "sn", 1 }, { "refresh", 3600 }, { "retry", 600 }, { "expire", 86400 }, { "minttl", 300 } }, BsonNull.Value);
+            records.AddRecord("www", "joined.org.", DNS_TYPE.TYPE_A, "default", "192.0.2.44", 600, Alnedex.DNS.ControlCore.RECORD_STATE_TYPE.OK, null, BsonNull.Value);
+            Assert.Equal(new[] { "127.0.0.1" }, logic.GetDNSIPList());
+
+            Alnedex.DNS.ControlCore.Helper.SendCommandToAllServer("reloadall");
+            server.WaitFor("NetworkCmd:reloadall");
+            server.WaitFor("load TLDs success, 2 TLDs loaded.");
+            Assert.Equal("192.0.2.44", DnsServerFixture.Dig("+short www.joined.org A").Trim());
+
+            BsonDocument www = mongo.GetDatabase().GetCollection("records").FindOneAs<BsonDocument>(new MongoDB.Driver.QueryDocument("fqdn", "www.joined.org."));
+            records.SetRecordState(new BsonObjectId(www["_id"].AsObjectId), Alnedex.DNS.ControlCore.RECORD_STATE_TYPE.DISABLED);
+            Assert.Contains("ANSWER: 0, AUTHORITY: 1", DnsServerFixture.Dig("www.joined.org A"));
+        }
     }
 }
 
