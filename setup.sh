@@ -4,10 +4,10 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 need=""
-for cmd in mono mysqld dig nginx fastcgi-mono-server4; do command -v "$cmd" >/dev/null || need=1; done
+for cmd in mono mysqld dig nginx fastcgi-mono-server4 curl; do command -v "$cmd" >/dev/null || need=1; done
 if [ -n "$need" ]; then
   apt-get update -qq
-  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete mariadb-server dnsutils nginx-light mono-fastcgi-server4 >/dev/null
+  DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mono-complete mariadb-server dnsutils nginx-light mono-fastcgi-server4 curl >/dev/null
 fi
 if ! mysqladmin ping >/dev/null 2>&1; then
   mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld

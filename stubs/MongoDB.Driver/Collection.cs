@@ -35,7 +35,7 @@ namespace MongoDB.Driver
         public QueryDocument(string name, BsonValue value) : base(name, value) { }
 
         /// <summary>Adds a field; an enum value is stored as its number.</summary>
-        public new QueryDocument Add(string name, object value)
+        public QueryDocument Add(string name, object value)
         {
             base.Add(name, value is Enum ? Convert.ToInt32(value) : BsonValue.Create(value));
             return this;
