@@ -69,15 +69,14 @@ namespace Alnedex.Data.SqlClient
         }
     }
 
-    /// <summary>A data source over one connection string, checked when InitData runs.</summary>
+    /// <summary>A data source over one connection string.</summary>
     public class SmMySqlClientSource : IDisposable
     {
         public SmMySqlClient DataSource { get; private set; }
 
-        /// <summary>Opens a connection to check the string; makeDefault makes it the default.</summary>
+        /// <summary>makeDefault makes the connection string the default of SmMySqlClient.</summary>
         public void InitData(bool makeDefault, string connectionString)
         {
-            using (MySqlConnection connection = new MySqlConnection(connectionString)) connection.Open();
             DataSource = new SmMySqlClient(connectionString, makeDefault);
         }
 
