@@ -35,7 +35,7 @@ public class DnsServerFixture : IDisposable
 
         string dir = AppDomain.CurrentDomain.BaseDirectory;
         string conf = File.ReadAllText(Path.Combine(dir, "dns.conf"))
-            .Replace("server_setting_forwarders=127.0.0.1", "server_setting_forwarders=" + Forwarder.Address);
+            .Replace("server_setting_forwarders=127.0.0.2", "server_setting_forwarders=" + Forwarder.Address);
         string confFile = Path.Combine(DataDir, "dns.conf");
         File.WriteAllText(confFile, conf);
         ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "DNSServer.exe") + "\" --configure=" + confFile)
