@@ -129,6 +129,15 @@ public class WebManagerTests : IClassFixture<WebManagerFixture>
         browser.PostBack("/Manage/Default.aspx", member, new Dictionary<string, string> { { "__EVENTTARGET", "ctl00$UserStatusMenu1$ctlLogoutButton" }, { "__EVENTARGUMENT", "" } });
         Assert.Equal("/User/Login.aspx", browser.Url);
         Assert.Contains("ctl00_UserStatusMenu1_HyperLink1", browser.Get("/General/Default.aspx"));
+
+        string marked = site.Member + "&amp;";
+        using (new LogicControl()) new UserData().CreateUser(marked, "member-password", "", "b@example.com", "", "", "ok", 1, 1);
+        try
+        {
+            browser.Login(marked, "member-password");
+            Assert.Contains("&nbsp;用户:" + site.Member + "&amp;amp;&nbsp;", browser.Get("/General/Default.aspx"));
+        }
+        finally { new UserData().RemoveUser(marked); }
     }
 
     [Fact]

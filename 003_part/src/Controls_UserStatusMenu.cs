@@ -67,8 +67,8 @@ public class Controls_UserStatusMenu : System.Web.UI.UserControl
         us.ReadSession();
         if (us.State == Alnedex.Web.Controls.LoginState.Login)
         {
-            // The name is padded with a non-breaking space on each side.
-            ctlStatusLabel.Text = "&nbsp;用户:" + us.UserName + "&nbsp;";
+            // The name is HTML-encoded and padded with a non-breaking space on each side.
+            ctlStatusLabel.Text = "&nbsp;用户:" + Server.HtmlEncode(us.UserName) + "&nbsp;";
             ctlLogoutButton.Visible = true;
             ctlStatusLabel.Visible = true;
             HyperLink1.Visible = false;
