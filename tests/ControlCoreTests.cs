@@ -158,6 +158,8 @@ public class ControlCoreTests : IClassFixture<ControlCoreFixture>
         Assert.False(domains.IsTopDomain("com.cn."));
         Assert.True(domains.DeleteTopLevelDomain("org."));
         Assert.False(domains.DeleteTopLevelDomain("org."));
+        domains.AddTopLevelDomain("net");
+        Assert.True(domains.DeleteTopLevelDomain(" net "));
     }
 
     [Fact]
@@ -302,7 +304,8 @@ public class ControlCoreTests : IClassFixture<ControlCoreFixture>
         Assert.False(records.FindOneAs<BsonDocument>(new MongoDB.Driver.QueryDocument("_id", id)).Contains("monitorstate"));
         Assert.False(monitors.UpdateMonitorState(id, "x", 1, MONITOR_TYPE.UNDEFINE));
 
-        monitors.CreateMonitor("m.com.", "a", "a.m.com.", IPAddress.Parse("192.0.2.2"), 80, new BsonObjectId(ObjectId.GenerateNewId()), "", MONITOR_TYPE.UNDEFINE, "", new string[0], "", 1);
+        monitors.CreateMonitor("m.com.", "a", "a.m.com.", IPAddress.Parse("192.0.2.2"), 80, new BsonObjectId(ObjectId.GenerateNewId()), "", MONITOR_TYPE.UNDEFINE, "", new string[0], "", 0);
+        Assert.Equal(0, list.FindOneAs<BsonDocument>(new MongoDB.Driver.QueryDocument("host", "a"))["state"].AsInt32);
         monitors.CreateMonitor("m.com.", "b", "b.m.com.", IPAddress.Parse("192.0.2.3"), 80, new BsonObjectId(ObjectId.GenerateNewId()), "", MONITOR_TYPE.UNDEFINE, "", new string[0], "", 1);
         Assert.Equal(2, monitors.RemoveDomainMonitor("m.com."));
 
@@ -362,6 +365,7 @@ public class ControlCoreTests : IClassFixture<ControlCoreFixture>
         Assert.Equal("example.com.cn.", Helper.getTopLevelDomain(tlds, "www.example.com.cn."));
         Assert.Equal("", Helper.getTopLevelDomain(tlds, "com.cn."));
         Assert.Equal("", Helper.getTopLevel(tlds, "example.org."));
+        Assert.Equal("com.", Helper.getTopLevel(new[] { "com.", "a.b.c.d." }, "www.example.com."));
         Assert.Equal("2026-01-02 03:04:05", Helper.GetMySqlDateTime(new DateTime(2026, 1, 2, 3, 4, 5)));
         Assert.True(Helper.IsIDN("例子.com"));
         Assert.False(Helper.IsIDN("example.com"));

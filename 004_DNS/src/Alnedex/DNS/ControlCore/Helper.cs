@@ -81,7 +81,11 @@ namespace Alnedex.DNS.ControlCore
                 string[] tld2 = tld.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < tld2.Length; i++)
                 {
-                    if (FQDN2.Length < tld2.Length) break;
+                    if (FQDN2.Length < tld2.Length)
+                    {
+                        isMatch = false;
+                        break;
+                    }
                     if (FQDN2[FQDN2.Length - i - 1] != tld2[tld2.Length - i - 1])
                     {
                         isMatch = false;
@@ -149,24 +153,26 @@ namespace Alnedex.DNS.ControlCore
                     {
                         try
                         {
-                            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                            try
+                            using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                             {
-                                uint IOC_IN = 0x80000000;
-                                uint IOC_VENDOR = 0x18000000;
-                                uint SIO_UDP_CONNRESET = IOC_IN | IOC_VENDOR | 12;
-                                socket.IOControl((int)SIO_UDP_CONNRESET, new byte[] { Convert.ToByte(false) }, null);
-                                socket.ReceiveTimeout = 2000;
+                                try
+                                {
+                                    uint IOC_IN = 0x80000000;
+                                    uint IOC_VENDOR = 0x18000000;
+                                    uint SIO_UDP_CONNRESET = IOC_IN | IOC_VENDOR | 12;
+                                    socket.IOControl((int)SIO_UDP_CONNRESET, new byte[] { Convert.ToByte(false) }, null);
+                                    socket.ReceiveTimeout = 2000;
+                                }
+                                catch { }
+
+
+                                EndPoint endpoint = new IPEndPoint(dnsIp, 53);
+                                byte[] command_byte = System.Text.Encoding.UTF8.GetBytes(command);
+                                byte[] buffer = new byte[command_byte.Length + 3];
+                                Array.Copy(command_byte, 0, buffer, 3, command_byte.Length);
+                                socket.SendTo(buffer, endpoint);
+                                socket.Close();
                             }
-                            catch { }
-
-
-                            EndPoint endpoint = new IPEndPoint(dnsIp, 53);
-                            byte[] command_byte = System.Text.Encoding.UTF8.GetBytes(command);
-                            byte[] buffer = new byte[command_byte.Length + 3];
-                            Array.Copy(command_byte, 0, buffer, 3, command_byte.Length);
-                            socket.SendTo(buffer, endpoint);
-                            socket.Close();
                         }
                         catch { }
                     }
@@ -186,16 +192,20 @@ namespace Alnedex.DNS.ControlCore
         {
             try
             {
-                System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient(Config.Smtp_Host);
-                smtpClient.EnableSsl = Config.Smtp_EnableTls;
-                System.Net.NetworkCredential account = new System.Net.NetworkCredential(Config.Smtp_User, Config.Smtp_Password);
-                smtpClient.Credentials = account;
-                System.Net.Mail.MailMessage mailMessage = new System.Net.Mail.MailMessage(new System.Net.Mail.MailAddress(Config.Smtp_From, Config.Smtp_Name), new System.Net.Mail.MailAddress(to));
-                mailMessage.Subject = subject;
-                mailMessage.Body = body;
-                mailMessage.IsBodyHtml = isHtml;
-                smtpClient.Send(mailMessage);
-                return "success.";
+                using (System.Net.Mail.SmtpClient smtpClient = new System.Net.Mail.SmtpClient(Config.Smtp_Host))
+                {
+                    smtpClient.EnableSsl = Config.Smtp_EnableTls;
+                    System.Net.NetworkCredential account = new System.Net.NetworkCredential(Config.Smtp_User, Config.Smtp_Password);
+                    smtpClient.Credentials = account;
+                    using (System.Net.Mail.MailMessage mailMessage = new System.Net.Mail.MailMessage(new System.Net.Mail.MailAddress(Config.Smtp_From, Config.Smtp_Name), new System.Net.Mail.MailAddress(to)))
+                    {
+                        mailMessage.Subject = subject;
+                        mailMessage.Body = body;
+                        mailMessage.IsBodyHtml = isHtml;
+                        smtpClient.Send(mailMessage);
+                        return "success.";
+                    }
+                }
             }
             catch (Exception ex)
             {
@@ -212,7 +222,7 @@ namespace Alnedex.DNS.ControlCore
         {
             foreach (char temp in domain)
             {
-                if (temp > 256)
+                if (temp > 127)
                 {
                     return true;
                 }

@@ -179,6 +179,7 @@ namespace Alnedex.DNS.ControlCore.Data
         /// <returns></returns>
         public bool DeleteTopLevelDomain(string domain)
         {
+            domain = Helper.FQDNFormat(domain.Trim());
             MongoCollection collection = mongo.GetDatabase().GetCollection("tlds");
             QueryDocument query = new QueryDocument("tld", domain);
             SafeModeResult smr = collection.Remove(query, SafeMode.True);

@@ -53,7 +53,7 @@ namespace Alnedex.DNS.ControlCore.Data
             created.Add("sourcevalue", sourcevalue);
             created.Add("backvalue", BsonArray.Create(backvalue));
             created.Add("senddata", senddata);
-            created.Add("state", BsonInt32.Create(1));
+            created.Add("state", BsonInt32.Create(state));
             SafeModeResult smr = collection.Insert(created, SafeMode.True);
 
             MonitorInfoChange();

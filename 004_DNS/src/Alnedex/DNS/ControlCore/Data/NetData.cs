@@ -171,11 +171,11 @@ namespace Alnedex.DNS.ControlCore.Data
         /// 获取指定网段的备注名称
         /// </summary>
         /// <param name="netmark">要检索的网段标识名</param>
-        /// <returns>网段备注名，如为空则返回NULL。多个备注时仅返回第一个。</returns>
+        /// <returns>网段备注名，无此网段时返回"*不存在"。多个备注时仅返回第一个。</returns>
         public string GetNetmarkNoteName(string netmark)
         {
             DataTable netmarkDataTable = GetDataTable("SELECT `notename` FROM `netmarks` WHERE netmark = '" + InjectFieldReplace(netmark) + "'");
-            if (netmarkDataTable.Rows.Count == 1)
+            if (netmarkDataTable.Rows.Count >= 1)
             {
                 return netmarkDataTable.Rows[0][0].ToString();
             }
