@@ -215,4 +215,20 @@ public class DnsServerStopTests
             Assert.Contains("[SYSTEM] DNS SERVER SHUTDOWN", output);
         }
     }
+
+    [Fact]
+    public void TcpOverIPv4ListensWhenTheIPv6PortIsTaken()
+    {
+        using (Socket taken = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp))
+        {
+            taken.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, true);
+            taken.Bind(new IPEndPoint(IPAddress.IPv6Any, 53));
+            taken.Listen(1);
+            using (DnsServerFixture server = new DnsServerFixture())
+            {
+                Assert.Contains("[tcp] tcp socket bind error", server.Output);
+                Assert.Equal("192.0.2.1", DnsServerFixture.Dig("+short +tcp www.example.com A").Trim());
+            }
+        }
+    }
 }

@@ -53,15 +53,24 @@ public class PacketRulesTests
         maker.Truncation = true;
         maker.RecursionAvailable = false;
         maker.ResponseCode = 3;
+        maker.AuthenticatedData = true;
         maker.StartMake(65537);
         maker.AddQuestion("example.com.", ServerType.TYPE_SOA, DNS_CLASS.CLASS_IN);
         maker.AddAuthority_SOAData("example.com.", ServerType.TYPE_SOA, DNS_CLASS.CLASS_IN, 60, "ns1.example.com.", "admin.example.com.", 1, 2, 3, 4, 5);
         byte[] bytes = maker.GetDNSPacketBytes;
-        Assert.Equal(new byte[] { 0, 1, 0x83, 0x03, 0, 1, 0, 0, 0, 1, 0, 0 }, bytes.Take(12).ToArray());
+        Assert.Equal(new byte[] { 0, 1, 0x83, 0x23, 0, 1, 0, 0, 0, 1, 0, 0 }, bytes.Take(12).ToArray());
+        Assert.True(new PacketReader().Reader(bytes).AuthenticatedData);
 
         maker.Clear();
         maker.StartMake(2);
         Assert.Equal(new byte[] { 0, 2, 0x81, 0x80 }, maker.GetDNSPacketBytes.Take(4).ToArray());
+        maker.Clear();
+        maker.OperatorCode = 2;
+        maker.ResponseCode = 5;
+        maker.StartMake(3);
+        maker.AddQuestion("example.com.", ServerType.TYPE_A, DNS_CLASS.CLASS_IN);
+        DNSPacket read = new PacketReader().Reader(maker.GetDNSPacketBytes);
+        Assert.Equal(new[] { 2, 5 }, new[] { read.OperatorCode, read.ResponseCode });
         Assert.Equal(new byte[] { 0x01, 0x02 }, PacketMaker.makeInt16Data(0x0102));
     }
 
@@ -87,6 +96,20 @@ public class PacketRulesTests
         Assert.Null(reader.Reader(loop));
         Assert.Null(reader.Reader(query.Take(12).ToArray()));
         Assert.Null(reader.Reader(query.Take(query.Length - 3).ToArray()));
+
+        // A TXT record of two strings, an AAAA record, then a name pointing to offset 328.
+        byte[] head = (byte[])query.Clone();
+        head[7] = 4;
+        byte[] many = head.Concat(new byte[] { 0xC0, 0x0C, 0, 16, 0, 1, 0, 0, 0, 5, 0, 255, 3, 97, 98, 99, 250 }).Concat(Enumerable.Repeat((byte)'x', 250))
+            .Concat(new byte[] { 0xC0, 0x0C, 0, 28, 0, 1, 0, 0, 0, 5, 0, 16 }).Concat(new byte[16])
+            .Concat(new byte[] { 4, 109, 97, 105, 108, 0xC0, 0x0C, 0, 1, 0, 1, 0, 0, 0, 5, 0, 4, 192, 0, 2, 6 })
+            .Concat(new byte[] { 0xC1, 0x48, 0, 1, 0, 1, 0, 0, 0, 5, 0, 4, 192, 0, 2, 7 }).ToArray();
+        DNSPacket read = reader.Reader(many);
+        Assert.Equal("abc", ((TXTAnswer)read.Answers[0]).Text);
+        Assert.Null(read.Answers[1]);
+        AAnswer last = (AAnswer)read.Answers[3];
+        Assert.Equal("mail.www.example.com.", last.DomainName);
+        Assert.Equal(IPAddress.Parse("192.0.2.7"), new IPAddress(last.Address));
     }
 
     private static DNSQuery Query() { return (DNSQuery)FormatterServices.GetUninitializedObject(typeof(DNSQuery)); }
@@ -101,9 +124,28 @@ public class PacketRulesTests
         Assert.Equal("example.com.", query.getTopLevelDomain(tlds, "example.com."));
         Assert.Equal("cn.", query.getTopLevel(tlds, "cn."));
         Assert.Equal("", query.getTopLevel(tlds, ""));
+        Assert.Equal("com.", query.getTopLevel(new[] { "com.", "a.b.c.d." }, "www.example.com."));
         Assert.Equal("host.example.com.", query.getPercentDomain("ns3.host.example.com."));
         Assert.Equal("", query.getPercentDomain("single."));
         Assert.Equal("a.", GBC.FQDNFormat("a"));
+    }
+
+    [Fact]
+    public void ForwarderSocketIsBoundAgainAfterStopAndStart()
+    {
+        GBC g = new GBC();
+        g.configure = (Configure)FormatterServices.GetUninitializedObject(typeof(Configure));
+        g.configure.server_setting_forwarders = "127.0.0.2";
+        Recursion recursion = new Recursion(g);
+        using (new Forwarder())
+        {
+            Assert.True(recursion.Start());
+            Assert.True(recursion.Stop());
+            Assert.True(recursion.Start());
+            byte[] reply = recursion.RecursionQuery(DnsServerFixture.Question("www.elsewhere.org", DNS_TYPE.TYPE_A));
+            Assert.Equal(new byte[] { 192, 0, 2, 53 }, reply.Skip(reply.Length - 4).ToArray());
+            recursion.Stop();
+        }
     }
 
     [Fact]
@@ -122,6 +164,7 @@ public class PacketRulesTests
         NetMarkQuery marks = new NetMarkQuery(g);
         Assert.Equal("default", marks.GetNetmark(IPAddress.Parse("198.51.100.10")));
         g.mongo.database = mongoServer.GetDatabase("zone");
+        Assert.Empty(new Configure.SyncConfig(g).GetTrustIPList());
         Assert.True(marks.LoadNetmark());
         Assert.Equal("small", marks.GetNetmark(IPAddress.Parse("198.51.100.10")));
         Assert.Equal("small", marks.GetNetmark(IPAddress.Parse("198.51.100.11")));

@@ -105,12 +105,12 @@ namespace Alnedex.DNS.Server
                     g.onOutputText("load trust iplist success, load " + trustIPs.Length + " IPs loaded", 1);
                     return strings;
                 }
-                catch { return new string[] { }; }
+                catch (System.Exception ex) { g.onOutputText("load trust iplist error...(" + ex.Message + ")", -1); return new string[] { }; }
             }
             public string[] GetTrustIPList()
             {
                 if (trustIPs == null)
-                    ReloadTrustIPList();
+                    return ReloadTrustIPList();
                 return trustIPs;
             }
             public bool IsTrustIP(string ip)

@@ -457,9 +457,8 @@ namespace Alnedex.DNS.Server {
                 bool bl = true;
                 string[] qSpTld = tld.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < qSpTld.Length; i++) {
-                    // A suffix with more labels than the name is never rejected here, so it can
-                    // still be chosen as the longest.
-                    if (qSpFqdn.Length < qSpTld.Length) { }
+                    // A suffix with more labels than the name cannot match it.
+                    if (qSpFqdn.Length < qSpTld.Length) { bl = false; }
                     else {
                         if (qSpFqdn[qSpFqdn.Length - i - 1] != qSpTld[qSpTld.Length - i - 1]) { bl = false; }
                         else { }

@@ -76,6 +76,9 @@ namespace Alnedex.DNS.Server
         {
             if (_running == MyAlnedex.RunningState.Ended) return false;
             _running = MyAlnedex.RunningState.Ended;
+            // The bound socket is closed; the next Start binds a new one.
+            socket.Close();
+            socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             return true;
         }
 

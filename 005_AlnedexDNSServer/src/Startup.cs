@@ -31,12 +31,12 @@ namespace Alnedex.DNS.Server
             g.OnOutputTextMessage += new MyAlnedex.OutputTextMessageHandler(g_OnOutputTextMessage);
         }
         /// <summary>
-        /// Output is hooked only when nooutput is true.
+        /// Output is hooked only when nooutput is false.
         /// </summary>
         public Startup(bool nooutput)
         {
             g = new Alnedex.DNS.Server.Common.GBC();
-            if (nooutput) g.OnOutputTextMessage += new MyAlnedex.OutputTextMessageHandler(g_OnOutputTextMessage);
+            if (!nooutput) g.OnOutputTextMessage += new MyAlnedex.OutputTextMessageHandler(g_OnOutputTextMessage);
         }
 
         /// <summary>

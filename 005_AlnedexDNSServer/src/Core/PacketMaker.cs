@@ -143,7 +143,7 @@ namespace Alnedex.DNS.Server.Core
         }
         /// <summary>
         /// Packs the flag word bit by bit as a 16-character binary string: QR, 4-bit opcode, AA,
-        /// TC, RD, RA, AD, a fixed zero bit, CD, then 4-bit RCODE. An opcode or response code above
+        /// TC, RD, RA, a fixed zero bit, AD, CD, then 4-bit RCODE. An opcode or response code above
         /// 15 makes the string longer than 16, and the second byte then takes the wrong bits.
         /// </summary>
         private void PushOperatorAndCodeToArray(ref System.Collections.ArrayList array)
@@ -160,9 +160,9 @@ namespace Alnedex.DNS.Server.Core
             if (Truncation)                     str += "1";  else str += "0";
             if (RecursionDesired)               str += "1";  else str += "0";
             if (RecursionAvailable)             str += "1";  else str += "0";
-            if (AuthenticatedData)              str += "1";  else str += "0";
             // This bit is always written as zero.
             str += "0";
+            if (AuthenticatedData)              str += "1";  else str += "0";
             if (Checking)                       str += "1";  else str += "0";
             string retCodeString = Convert.ToString(ResponseCode, 2);
             for (int pcount = 4 - retCodeString.Length, ii = 0; ii < pcount; ii++)
@@ -311,8 +311,7 @@ namespace Alnedex.DNS.Server.Core
         {
             q = a = auth = add = 0;
             ResponseCode = 0; OperatorCode = 0;
-            AuthenticatedData = AuthoritativeAnswers = Truncation = false;
-            // Checking is not reset here, so a set CD flag carries over into the next message.
+            AuthenticatedData = AuthoritativeAnswers = Truncation = Checking = false;
             RecursionDesired = RecursionAvailable = IsResponse = true;
             array.Clear();
         }

@@ -51,8 +51,7 @@ namespace Alnedex.DNS.Server.Core{
         /// <summary>
         /// The record type is peeked without advancing offset, because read_answer_general reads it
         /// again as part of the fixed type/class/TTL block. Unlisted types and MD/MF leave answer
-        /// null and offset after the name, so any following answers are read from the wrong
-        /// position.
+        /// null; offset skips their type/class/TTL block, data length and data.
         /// </summary>
         public void readAnswer(ref object answer, ref byte[] data, ref int offset)
         {
@@ -96,8 +95,9 @@ namespace Alnedex.DNS.Server.Core{
                     read_NS(ref answer, ref data, ref offset);
                     break;
                 case DNS_TYPE.TYPE_MD:
-                    break;
                 case DNS_TYPE.TYPE_MF:
+                default:
+                    offset += 10 + readerInt16(ref data, offset + 8);
                     break;
             }
         }
@@ -158,12 +158,12 @@ namespace Alnedex.DNS.Server.Core{
         {
             TXTAnswer _answer = (TXTAnswer)answer;
             _answer.DataLength = readerInt16(ref data, offset);
-            // Only the first character-string is read, using its own 1-byte length, not
-            // DataLength; additional strings in the same record are left unread.
+            // Only the first character-string is read, using its own 1-byte length; additional
+            // strings in the same record are skipped by DataLength.
             int txtlength = data[(offset += 2)];
             offset += 1;
             _answer.Text = System.Text.Encoding.ASCII.GetString(data, offset, txtlength);
-            offset += txtlength;
+            offset += _answer.DataLength - 1;
         }
         public void read_NS(ref object answer, ref byte[] data, ref int offset)
         {
@@ -196,13 +196,13 @@ namespace Alnedex.DNS.Server.Core{
             return h_string + l_string;
         }
         /// <summary>
-        /// Positions index the 16-bit flag string from the most significant bit: 0 QR, 5 AA, 6 TC,
-        /// 7 RD, 8 RA, 10 AD, 11 CD, 14-15 low bits of RCODE.
+        /// Positions index the 16-bit flag string from the most significant bit: 0 QR, 1-4 opcode,
+        /// 5 AA, 6 TC, 7 RD, 8 RA, 10 AD, 11 CD, 12-15 RCODE.
         /// </summary>
         public void fillpacketFlagInfo(ref DNSPacket packet,string flagbinString)
         {
             packet.IsResponse=SmString.StringToBool(flagbinString[0].ToString());
-            packet.OperatorCode = Convert.ToInt32(flagbinString.Substring(1, 2), 2);
+            packet.OperatorCode = Convert.ToInt32(flagbinString.Substring(1, 4), 2);
             packet.AuthoritativeAnswers = SmString.StringToBool(flagbinString[5].ToString());
             packet.Truncation= SmString.StringToBool(flagbinString[6].ToString());
             packet.RecursionDesired = SmString.StringToBool(flagbinString[7].ToString());
@@ -210,7 +210,7 @@ namespace Alnedex.DNS.Server.Core{
             packet.AuthenticatedData = SmString.StringToBool(flagbinString[10].ToString());
             // Checking is stored inverted: it is true when the CD bit is 0.
             packet.Checking = !SmString.StringToBool(flagbinString[11].ToString());
-            packet.ResponseCode =Convert.ToInt32(flagbinString.Substring(14, 2),2);
+            packet.ResponseCode =Convert.ToInt32(flagbinString.Substring(12, 4),2);
         }
 
         /// <summary>
@@ -246,18 +246,18 @@ namespace Alnedex.DNS.Server.Core{
             while ((bytelength = data[offset]) != 0)
             {
                 offset += 1;
-                if (bytelength == 0xc0)
+                if ((bytelength & 0xc0) == 0xc0)
                 {
-                    int coffset = data[offset];
+                    int coffset = (bytelength & 0x3f) << 8 | data[offset];
                     // Each followed pointer increments jumps; once it exceeds the packet length a
                     // loop is assumed and FormatException is raised, which Reader turns into null.
                     int jumps = 0;
                     while ((bytelength = data[coffset]) != 0)
                     {
-                        if (bytelength == 0xc0)
+                        if ((bytelength & 0xc0) == 0xc0)
                         {
                             if (++jumps > data.Length) throw new FormatException("compression pointer loop in domain name");
-                            coffset = data[coffset + 1];
+                            coffset = (bytelength & 0x3f) << 8 | data[coffset + 1];
                         }
                         else
                         {

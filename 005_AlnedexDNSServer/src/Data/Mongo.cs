@@ -44,9 +44,12 @@ namespace Alnedex.DNS.Server.Data
         /// </summary>
         public bool OpenMongoDB()
         {
-            if (Connecting) return false;
+            lock (this)
+            {
+                if (Connecting) return false;
+                Connecting = true;
+            }
             bool retry = true;
-            Connecting = true;
             while (retry)
             {
                 

@@ -198,6 +198,7 @@ namespace Alnedex.DNS.Server.Data
         public bool topDomainExist(string topDomain)
         {
             MongoCollection collection = g.mongo.GetDomainsCollection();
+            if (collection == null) return false;
 
             QueryDocument document = new QueryDocument("domain", topDomain);
             BsonDocument result = collection.FindOneAs<BsonDocument>(document);
@@ -206,6 +207,7 @@ namespace Alnedex.DNS.Server.Data
         public bool topDomainExist(string topDomain, int state)
         {
             MongoCollection collection = g.mongo.GetDomainsCollection();
+            if (collection == null) return false;
 
             QueryDocument document = new QueryDocument("domain", topDomain);
             document.Add("state", state);
@@ -220,6 +222,7 @@ namespace Alnedex.DNS.Server.Data
         public string[] GetAXFRIPs(string domain)
         {
             MongoCollection collection = g.mongo.GetDomainsCollection();
+            if (collection == null) return null;
 
             QueryDocument document = new QueryDocument("domain", domain);
             BsonDocument result = collection.FindOneAs<BsonDocument>(document);

@@ -25,7 +25,7 @@ namespace Alnedex.DNS.Server.Network
             IPEndPoint socketendv6 = new IPEndPoint(IPAddress.IPv6Any, 53);
             g.onOutputText("[tcp] tcp socket bind endpoint:" + socketendv6.ToString(), 1);
             try { socketv6.Bind(socketendv6); }
-            catch (Exception ex) { g.onOutputText("[tcp] tcp socket bind error...(" + ex.Message + ")", -1); return; }
+            catch (Exception ex) { g.onOutputText("[tcp] tcp socket bind error...(" + ex.Message + ")", -1); socketv6.Close(); socketv6 = null; }
 
             try
             {
@@ -35,6 +35,7 @@ namespace Alnedex.DNS.Server.Network
             }
             catch (Exception ex) { g.onOutputText("[tcp] tcp socket(" + socketendv4.ToString() + ") listen error..." + ex.Message, -1); }
 
+            if (socketv6 != null)
             try
             {
                 socketv6.Listen(100);
@@ -107,7 +108,7 @@ namespace Alnedex.DNS.Server.Network
                 }
                 so.Socket.Close();
             }
-            catch { }
+            catch { so.Socket.Close(); }
         }
         private void sendAsyncCallBack(IAsyncResult ia)
         {

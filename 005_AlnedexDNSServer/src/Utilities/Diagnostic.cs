@@ -53,7 +53,8 @@ namespace Alnedex.DNS.Server.Utilities
                 collectIPs.Clear();
                 g.query.QueryStartEvent += new QueryStartEventHandler(query_QueryStartEvent);
                 g.onOutputText("Diagnostic:CollectIP Start...(" + domain + "," + maxIPs + "," + secounds + ")", 1);
-                Thread.Sleep(secounds);
+                // Stops when the time is up or maxIPs have been collected, whichever comes first.
+                for (int waited = 0; waited < secounds && collectIPs.Count < maxIPs; waited += 100) Thread.Sleep(100);
                 g.query.QueryStartEvent -= new QueryStartEventHandler(query_QueryStartEvent);
                 g.onOutputText("Diagnostic:CollectIP Completed(" + collectIPs.Count + ")...", 1);
                 WebClient wc = new WebClient();
@@ -76,7 +77,7 @@ namespace Alnedex.DNS.Server.Utilities
                 }
                 finally { if (wc != null) wc.Dispose(); }
             }
-            catch { g.query.QueryStartEvent -= new QueryStartEventHandler(query_QueryStartEvent); }
+            catch (Exception ex) { g.query.QueryStartEvent -= new QueryStartEventHandler(query_QueryStartEvent); g.onOutputText("Report collect failed(" + ex.Message + ").", -1); }
             Busy = false;
         }
         private void query_QueryStartEvent(ref byte[] rawData, ref DNSPacket questionPacket, ref RawDataUnit[] answer, bool truncation, bool queryAuthority, bool isUDP, System.Net.IPAddress clientIP, ref string topDomain)
