@@ -171,7 +171,6 @@ namespace Alnedex.DNS.ControlCore
                                 byte[] buffer = new byte[command_byte.Length + 3];
                                 Array.Copy(command_byte, 0, buffer, 3, command_byte.Length);
                                 socket.SendTo(buffer, endpoint);
-                                socket.Close();
                             }
                         }
                         catch { }
