@@ -19,5 +19,5 @@ mysql -e "CREATE DATABASE IF NOT EXISTS dns CHARACTER SET utf8mb4;
   CREATE USER IF NOT EXISTS 'dns'@'127.0.0.1' IDENTIFIED BY 'dns';
   GRANT ALL ON dns.* TO 'dns'@'localhost';
   GRANT ALL ON dns.* TO 'dns'@'127.0.0.1';"
-mysql dns < 004_DNS/schema.sql
+mysql dns < ControlCore/schema.sql
 dotnet build DNS.slnx -nologo -v q
