@@ -37,7 +37,7 @@ namespace Alnedex.DNS.Server
             return null;
         }
 
-        #region IRunningAble ³ÉÔ±
+        #region IRunningAble 成员
 
 
         private MyAlnedex.RunningState _running = MyAlnedex.RunningState.Ended;
