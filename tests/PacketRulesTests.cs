@@ -32,7 +32,7 @@ public class PacketRulesTests
         Assert.True(packet.AuthoritativeAnswers);
         Assert.Equal("www.example.com.", packet.Questions.Single().DomainName);
         Assert.Equal(ServerType.TYPE_A, packet.Questions[0].Type);
-        Assert.Equal(5, packet.AnwsersTotal);
+        Assert.Equal(5, packet.AnswersTotal);
         AAnswer a = (AAnswer)packet.Answers[0];
         Assert.Equal(600u, a.TTL);
         Assert.Equal(IPAddress.Parse("192.0.2.1"), new IPAddress(a.Address));
@@ -125,8 +125,8 @@ public class PacketRulesTests
         Assert.Equal("cn.", query.getTopLevel(tlds, "cn."));
         Assert.Equal("", query.getTopLevel(tlds, ""));
         Assert.Equal("com.", query.getTopLevel(new[] { "com.", "a.b.c.d." }, "www.example.com."));
-        Assert.Equal("host.example.com.", query.getPercentDomain("ns3.host.example.com."));
-        Assert.Equal("", query.getPercentDomain("single."));
+        Assert.Equal("host.example.com.", query.getParentDomain("ns3.host.example.com."));
+        Assert.Equal("", query.getParentDomain("single."));
         Assert.Equal("a.", GBC.FQDNFormat("a"));
     }
 

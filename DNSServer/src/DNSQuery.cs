@@ -150,8 +150,8 @@ namespace Alnedex.DNS.Server {
             // reply becomes 102 bytes starting with the length 100. UDP replies are sent bare.
             if (!isUDP) {// 当为TCP回应时
                 byte[] _responseData = new byte[responseData.Length + 2];
-                byte[] nameLevelData = PacketMaker.makeInt16Data((ushort)responseData.Length);
-                Array.Copy(nameLevelData, _responseData, 2);
+                byte[] lengthPrefix = PacketMaker.makeInt16Data((ushort)responseData.Length);
+                Array.Copy(lengthPrefix, _responseData, 2);
                 Array.Copy(responseData, 0, _responseData, 2, responseData.Length);
                 responseData = _responseData;
             }
@@ -279,8 +279,8 @@ namespace Alnedex.DNS.Server {
             if (answers == null || answers.Length == 0) {// 如果按域名没有找到记录，那么进行泛域名搜索
                 // For "a.b.example." this looks up "*.b.example.", so a wildcard covers only names
                 // one label below it.
-                string percentDomain = "*." + getPercentDomain(fqdn);
-                answers = g.zoneData.QueryRawData(percentDomain, netmark, type);
+                string wildcardDomain = "*." + getParentDomain(fqdn);
+                answers = g.zoneData.QueryRawData(wildcardDomain, netmark, type);
                 if (answers != null && answers.Length != 0) {
                     for (int i = 0; i < answers.Length; i++) {
                         if (answers[i] == null) {
@@ -293,13 +293,13 @@ namespace Alnedex.DNS.Server {
                 }
             }
 
-            #region HEIK
+            #region hijack
             if (answers == null || answers.Length == 0) {// 如果没有查询到任何记录，则查询hijack（劫持）
-                string heikDomain = "$hijack." + topDomain;
-                answers = g.zoneData.QueryRawData(heikDomain, netmark, type);
+                string hijackDomain = "$hijack." + topDomain;
+                answers = g.zoneData.QueryRawData(hijackDomain, netmark, type);
                 // The CNAME fallback for the catch-all applies only to A and AAAA questions and
                 // only when the first lookup returned null, not an empty array.
-                if (answers == null && (type==DNS_TYPE.TYPE_A||type==DNS_TYPE.TYPE_AAAA)) answers = g.zoneData.QueryRawData(heikDomain, netmark, DNS_TYPE.TYPE_CNAME);// 搜索cname
+                if (answers == null && (type==DNS_TYPE.TYPE_A||type==DNS_TYPE.TYPE_AAAA)) answers = g.zoneData.QueryRawData(hijackDomain, netmark, DNS_TYPE.TYPE_CNAME);// 搜索cname
                 if (answers != null && answers.Length != 0) {
                     for (int i = 0; i < answers.Length; i++) {
                         if (answers[i] == null) {
@@ -451,21 +451,21 @@ namespace Alnedex.DNS.Server {
             if (string.IsNullOrEmpty(fqdn)) return "";
             string rtn = "";
             string[] qSpFqdn = fqdn.Split(new char[] { '.' },StringSplitOptions.RemoveEmptyEntries);
-            int lenght = 0;
+            int length = 0;
             foreach (string tld in tlds) {
                 if (tld == fqdn) return tld;
-                bool bl = true;
+                bool matched = true;
                 string[] qSpTld = tld.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
                 for (int i = 0; i < qSpTld.Length; i++) {
                     // A suffix with more labels than the name cannot match it.
-                    if (qSpFqdn.Length < qSpTld.Length) { bl = false; }
+                    if (qSpFqdn.Length < qSpTld.Length) { matched = false; }
                     else {
-                        if (qSpFqdn[qSpFqdn.Length - i - 1] != qSpTld[qSpTld.Length - i - 1]) { bl = false; }
+                        if (qSpFqdn[qSpFqdn.Length - i - 1] != qSpTld[qSpTld.Length - i - 1]) { matched = false; }
                         else { }
                     }
                 }
-                if (bl && lenght < qSpTld.Length) {
-                    lenght = qSpTld.Length;
+                if (matched && length < qSpTld.Length) {
+                    length = qSpTld.Length;
                     rtn = tld;
                 }
             }
@@ -513,13 +513,13 @@ namespace Alnedex.DNS.Server {
         }
         #endregion
 
-        #region string getPercentDomain(string fqdn)
+        #region string getParentDomain(string fqdn)
         /// <summary>
         /// 提取上级域名（去掉第一段，例如ns3.host.example返回host.example.）。
         /// </summary>
         /// <param name="fqdn"></param>
         /// <returns></returns>
-        public string getPercentDomain(string fqdn) {
+        public string getParentDomain(string fqdn) {
             // Drops the first label and ends the result with a dot; a single label name gives an
             // empty string. A null name throws.
             string[] qSpFqdn = fqdn.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);

@@ -17,10 +17,10 @@ namespace Alnedex.DNS.Server
             {
                 if (!string.IsNullOrEmpty(message))
                 {
-                    string[] arrd = message.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] words = message.Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
 
-                    bool flag_1 = true;
-                    switch (arrd[0])
+                    bool isCommand = true;
+                    switch (words[0])
                     {
                         case "reloadtlds":
                             g.memoryData.RetryloadTLDs();
@@ -32,17 +32,17 @@ namespace Alnedex.DNS.Server
                             g.configure.syncConfig.ReloadTrustIPList();
                             break;
                         case "collectip":
-                            g.diagnostic.CollectQueryClientIP(arrd[1], int.Parse(arrd[2]), int.Parse(arrd[3]));
+                            g.diagnostic.CollectQueryClientIP(words[1], int.Parse(words[2]), int.Parse(words[3]));
                             break;
                         case "reloadall":
                             reloadAll();
                             break;
                         default:
-                            flag_1 = false;
+                            isCommand = false;
                             break;
                     }
 
-                    if (flag_1) g.onOutputText("cmdexec:" + message);
+                    if (isCommand) g.onOutputText("cmdexec:" + message);
                 }
             }
             catch (Exception ex)

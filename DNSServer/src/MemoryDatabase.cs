@@ -21,11 +21,11 @@ namespace Alnedex.DNS.Server
         public void Start() { }
         public void RetryloadTLDs()
         {
-            bool haveit = true;
-            while (haveit)
+            bool failed = true;
+            while (failed)
             {
                 Thread.Sleep(5000);
-                haveit = !loadTLDs();
+                failed = !loadTLDs();
             }
         }
         /// <summary>

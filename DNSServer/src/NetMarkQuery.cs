@@ -18,11 +18,11 @@ namespace Alnedex.DNS.Server
         }
         public void RetryLoadNetmark()
         {
-            bool haveit = true;
-            while (haveit)
+            bool failed = true;
+            while (failed)
             {
                 Thread.Sleep(5000);
-                haveit = !LoadNetmark();
+                failed = !LoadNetmark();
             }
         }
         /// <summary>

@@ -28,7 +28,7 @@ namespace Alnedex.DNS.Server.Core
         /// Counts set the array sizes in the reader. Answers holds null where a record type is not
         /// parsed.
         /// </summary>
-        public int AnwsersTotal=0;
+        public int AnswersTotal=0;
         public int AuthorityTotal=0;
         public int AdditionalTotal=0;
 

@@ -27,7 +27,7 @@ namespace Alnedex.DNS.Server.Core{
                 // jumps by 4 to reach the question count.
                 fillpacketFlagInfo(ref packet, getFlagMark(ref data));
                 packet.QuestionsTotal = readerInt16(ref data, index += 4);
-                packet.AnwsersTotal = readerInt16(ref data, index += 2);
+                packet.AnswersTotal = readerInt16(ref data, index += 2);
                 packet.AuthorityTotal = readerInt16(ref data, index += 2);
                 packet.AdditionalTotal = readerInt16(ref data, index += 2);
                 // Moves past the additional count, so index is 12 at the first question.
@@ -39,7 +39,7 @@ namespace Alnedex.DNS.Server.Core{
                     readQuestion(ref packet.Questions[i], ref data, ref index);
                 }
 
-                packet.Answers = new object[packet.AnwsersTotal];
+                packet.Answers = new object[packet.AnswersTotal];
                 for (int i = 0; i < packet.Answers.Length; i++)
                 {
                     readAnswer(ref packet.Answers[i], ref data, ref index);

@@ -10,13 +10,13 @@ namespace Alnedex.DNS.Server.Utilities
 {
     public class Diagnostic
     {
-        bool f;
-        public bool Busy { get { return f; } private set { f = value; } }
+        bool busy;
+        public bool Busy { get { return busy; } private set { busy = value; } }
 
         private Common.GBC g = null;
         private ArrayList collectIPs = new ArrayList();
         private int maxIPs = 0;
-        private int secounds = 0;
+        private int milliseconds = 0;
         private string domain = "";
 
         public Diagnostic(Common.GBC g) { this.g = g; }
@@ -25,9 +25,9 @@ namespace Alnedex.DNS.Server.Utilities
         /// </summary>
         /// <param name="domain">要收集的域名，支付通配符"*"表示全部域名</param>
         /// <param name="maxIPs">收集最多IP</param>
-        /// <param name="secounds">收集秒数，收集IP数量先完成为先</param>
+        /// <param name="seconds">收集秒数，收集IP数量先完成为先</param>
         /// <returns>成功开始，或buzy</returns>
-        public bool CollectQueryClientIP(string domain, int maxIPs, int secounds)
+        public bool CollectQueryClientIP(string domain, int maxIPs, int seconds)
         {
             if (Busy)
             {
@@ -37,7 +37,7 @@ namespace Alnedex.DNS.Server.Utilities
             else
             {
                 this.maxIPs = maxIPs;
-                this.secounds = secounds * 1000;
+                this.milliseconds = seconds * 1000;
                 this.domain = domain;
                 Alnedex.Threading.Threads.ExecAsync(_collectQueryClientIP, null);
                 return true;
@@ -52,9 +52,9 @@ namespace Alnedex.DNS.Server.Utilities
             {
                 collectIPs.Clear();
                 g.query.QueryStartEvent += new QueryStartEventHandler(query_QueryStartEvent);
-                g.onOutputText("Diagnostic:CollectIP Start...(" + domain + "," + maxIPs + "," + secounds + ")", 1);
+                g.onOutputText("Diagnostic:CollectIP Start...(" + domain + "," + maxIPs + "," + milliseconds + ")", 1);
                 // Stops when the time is up or maxIPs have been collected, whichever comes first.
-                for (int waited = 0; waited < secounds && collectIPs.Count < maxIPs; waited += 100) Thread.Sleep(100);
+                for (int waited = 0; waited < milliseconds && collectIPs.Count < maxIPs; waited += 100) Thread.Sleep(100);
                 g.query.QueryStartEvent -= new QueryStartEventHandler(query_QueryStartEvent);
                 g.onOutputText("Diagnostic:CollectIP Completed(" + collectIPs.Count + ")...", 1);
                 WebClient wc = new WebClient();
@@ -69,7 +69,7 @@ namespace Alnedex.DNS.Server.Utilities
                     }
                     else
                         collectIPstr += "#null 无";
-                    api += "?apitype=system&action=reportmessage&title=" + HttpUtility.UrlEncode("收集到的IP(" + collectIPs.Count + "个, " + secounds + "毫秒)") + "&subtype=收集IP&level=5";
+                    api += "?apitype=system&action=reportmessage&title=" + HttpUtility.UrlEncode("收集到的IP(" + collectIPs.Count + "个, " + milliseconds + "毫秒)") + "&subtype=收集IP&level=5";
                     wc.Headers.Add("Content-Type", "application/x-www-form-urlencoded");
                     string reportReturn = wc.UploadString(api, collectIPstr);
                     if (reportReturn == "#success") g.onOutputText("Report collect success.", 1);
