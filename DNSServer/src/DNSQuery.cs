@@ -485,8 +485,7 @@ namespace Alnedex.DNS.Server {
                 if (tld == null) return "";
                 if (fqdn.Length <= tld.Length) return "";
                 string[] qSpDomain = fqdn.Substring(0, fqdn.Length - tld.Length).Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
-                string rtn = qSpDomain[qSpDomain.Length - 1] + "." + tld;
-                return rtn;
+                return qSpDomain[qSpDomain.Length - 1] + "." + tld;
             }
             catch (Exception err) {
                 try {

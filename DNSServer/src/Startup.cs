@@ -49,7 +49,7 @@ namespace Alnedex.DNS.Server
             {
                 if (flag == -1) Console.ForegroundColor = ConsoleColor.Red;
                 if (flag == 1) Console.ForegroundColor = ConsoleColor.Green;
-                if (flag == 2)              	       Console.ForegroundColor = ConsoleColor.Yellow;
+                if (flag == 2) Console.ForegroundColor = ConsoleColor.Yellow;
                 if (flag == 3) Console.ForegroundColor = ConsoleColor.Cyan;
                 Console.WriteLine(message);
                 Console.ResetColor();

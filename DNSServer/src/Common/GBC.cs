@@ -130,7 +130,7 @@ namespace Alnedex.DNS.Server.Common
         /// </summary>
         public static string FQDNFormat(string domain)
         {
-            if (domain[domain.Length - 1] != char.Parse(".")) domain += ".";
+            if (domain[domain.Length - 1] != '.') domain += ".";
             return domain;
         }
         #endregion

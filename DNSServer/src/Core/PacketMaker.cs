@@ -54,11 +54,9 @@ namespace Alnedex.DNS.Server.Core
         {
             get
             {
-                byte[] temp;
                 byte[] bytes = new byte[] { (byte)array[4], (byte)array[5]} ;
-                temp = bytes;
-                Array.Reverse(temp);
-                return BitConverter.ToUInt16(temp, 0);
+                Array.Reverse(bytes);
+                return BitConverter.ToUInt16(bytes, 0);
             }
             set
             {
@@ -74,11 +72,9 @@ namespace Alnedex.DNS.Server.Core
         {
             get
             {
-                byte[] temp;
                 byte[] bytes = new byte[] { (byte)array[6], (byte)array[7] };
-                temp = bytes;
-                Array.Reverse(temp);
-                return BitConverter.ToUInt16(temp, 0);
+                Array.Reverse(bytes);
+                return BitConverter.ToUInt16(bytes, 0);
             }
             set
             {
@@ -94,11 +90,9 @@ namespace Alnedex.DNS.Server.Core
         {
             get
             {
-                byte[] temp;
                 byte[] bytes = new byte[] { (byte)array[8], (byte)array[9] };
-                temp = bytes;
-                Array.Reverse(temp);
-                return BitConverter.ToUInt16(temp, 0);
+                Array.Reverse(bytes);
+                return BitConverter.ToUInt16(bytes, 0);
             }
             set
             {
@@ -114,11 +108,9 @@ namespace Alnedex.DNS.Server.Core
         {
             get
             {
-                byte[] temp;
                 byte[] bytes = new byte[] { (byte)array[10], (byte)array[11] };
-                temp = bytes;
-                Array.Reverse(temp);
-                return BitConverter.ToUInt16(temp, 0);
+                Array.Reverse(bytes);
+                return BitConverter.ToUInt16(bytes, 0);
             }
             set
             {
@@ -354,16 +346,16 @@ namespace Alnedex.DNS.Server.Core
         {
             string[] datas = data.Split(new string[] { "." }, StringSplitOptions.None);
             byte[] AddArray = new byte[data.Length + 1];
-            int Hasindex = 0;
+            int index = 0;
             foreach (string ii in datas)
             {
-                AddArray[Hasindex] = Convert.ToByte(ii.Length);
-                Hasindex++;
+                AddArray[index] = Convert.ToByte(ii.Length);
+                index++;
                 byte[] bytes = Encoding.ASCII.GetBytes(ii);
                 for (int ai = 0; ai < bytes.Length; ai++)
                 {
-                    AddArray[Hasindex] = bytes[ai];
-                    Hasindex++;
+                    AddArray[index] = bytes[ai];
+                    index++;
                 }
             }
             return AddArray;
@@ -376,16 +368,16 @@ namespace Alnedex.DNS.Server.Core
         {
             string[] datas = data.Split(new string[] { "." }, StringSplitOptions.None);
             byte[] AddArray = new byte[data.Length + 2];
-            int Hasindex = 0;
+            int index = 0;
             foreach (string ii in datas)
             {
-                AddArray[Hasindex] = Convert.ToByte(ii.Length);
-                Hasindex++;
+                AddArray[index] = Convert.ToByte(ii.Length);
+                index++;
                 byte[] bytes = Encoding.ASCII.GetBytes(ii);
                 for (int ai = 0; ai < bytes.Length; ai++)
                 {
-                    AddArray[Hasindex] = bytes[ai];
-                    Hasindex++;
+                    AddArray[index] = bytes[ai];
+                    index++;
                 }
             }
             AddArray[AddArray.Length - 1] = 0;
@@ -396,11 +388,11 @@ namespace Alnedex.DNS.Server.Core
             byte[] AddArray = new byte[data.Length + 1];
             AddArray[0] = (byte)data.Length;
             byte[] bdata = Encoding.ASCII.GetBytes(data);
-            int Hasindex = 1;
+            int index = 1;
             for (int ii = 0; ii < data.Length; ii++)
             {
-                AddArray[Hasindex] = bdata[ii];
-                Hasindex++;
+                AddArray[index] = bdata[ii];
+                index++;
             }
             return AddArray;
         }

@@ -98,20 +98,20 @@ namespace Alnedex.DNS.Server.Data
                             break;
                     }
                 }
-                RawDataUnit[] Temps = (RawDataUnit[])RawDataArray.ToArray(typeof(RawDataUnit));
+                RawDataUnit[] records = (RawDataUnit[])RawDataArray.ToArray(typeof(RawDataUnit));
                 // A type-less re-query tells "name exists, no data of this type" (empty array)
                 // apart from "no such name" (null).
-                if (Temps.Length == 0)
+                if (records.Length == 0)
                 {
                     document.Remove("type");
                     result = collection.FindAs<BsonDocument>(document);
                     if (result.Count() != 0)
                     {
-                        return Temps;
+                        return records;
                     }
                     return null;
                 }
-                return Temps;
+                return records;
             }
             catch (Exception ex)
             {

@@ -73,8 +73,6 @@ namespace Alnedex.DNS.Server.Network
             try
             {
                 int recvc = so.Socket.EndReceive(ia);
-                int recvcount = 0;
-                recvcount += recvc;
 
                 if (recvc <= 0) { so.Socket.Close(); return; }
                 if (so.NeedRecv == 0)
