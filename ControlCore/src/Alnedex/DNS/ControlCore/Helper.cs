@@ -49,13 +49,13 @@ namespace Alnedex.DNS.ControlCore
         /// <summary>
         /// 解密字符串
         /// </summary>
-        /// <param name="secert">要解密的字符串</param>
+        /// <param name="secret">要解密的字符串</param>
         /// <returns>已解密字符串</returns>
-        public static string Decrypt(string secert)
+        public static string Decrypt(string secret)
         {
             using (CSEncrypt csEncrypt = new CSEncrypt(DataAccessInfo.HashString))
             {
-                return csEncrypt.Decrypt(secert);
+                return csEncrypt.Decrypt(secret);
             }
         }
 
@@ -72,29 +72,29 @@ namespace Alnedex.DNS.ControlCore
             if (fqdn == null || fqdn == "") return "";
 
 
-            string[] FQDN2 = fqdn.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
+            string[] fqdnLabels = fqdn.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
             int n = 0;
             foreach (string tld in tlds)
             {
                 if (tld == fqdn) return tld;
                 bool isMatch = true;
-                string[] tld2 = tld.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
-                for (int i = 0; i < tld2.Length; i++)
+                string[] tldLabels = tld.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
+                for (int i = 0; i < tldLabels.Length; i++)
                 {
-                    if (FQDN2.Length < tld2.Length)
+                    if (fqdnLabels.Length < tldLabels.Length)
                     {
                         isMatch = false;
                         break;
                     }
-                    if (FQDN2[FQDN2.Length - i - 1] != tld2[tld2.Length - i - 1])
+                    if (fqdnLabels[fqdnLabels.Length - i - 1] != tldLabels[tldLabels.Length - i - 1])
                     {
                         isMatch = false;
                         break;
                     }
                 }
-                if (isMatch && n < tld2.Length)
+                if (isMatch && n < tldLabels.Length)
                 {
-                    n = tld2.Length;
+                    n = tldLabels.Length;
                     topLevel = tld;
                 }
             }
@@ -109,10 +109,9 @@ namespace Alnedex.DNS.ControlCore
         public static string getTopLevelDomain(string tld, string fqdn)
         {
             if (fqdn.Length <= tld.Length) return "";
-            string fix = fqdn.Substring(0, fqdn.Length - tld.Length);
-            string[] fixSplit = fix.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
-            string target = fixSplit[fixSplit.Length - 1] + "." + tld;
-            return target;
+            string prefix = fqdn.Substring(0, fqdn.Length - tld.Length);
+            string[] prefixLabels = prefix.Split(new string[] { "." }, StringSplitOptions.RemoveEmptyEntries);
+            return prefixLabels[prefixLabels.Length - 1] + "." + tld;
         }
         /// <summary>
         /// 快速获取顶级域名
@@ -219,9 +218,9 @@ namespace Alnedex.DNS.ControlCore
         /// <returns>如有国际化域名字符返回true，否则返回false</returns>
         public static bool IsIDN(string domain)
         {
-            foreach (char temp in domain)
+            foreach (char c in domain)
             {
-                if (temp > 127)
+                if (c > 127)
                 {
                     return true;
                 }

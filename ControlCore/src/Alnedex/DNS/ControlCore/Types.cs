@@ -17,10 +17,6 @@ namespace Alnedex.DNS.ControlCore
         NOT_LOGIN
     }
 
-    public class StateSet
-    {
-    }
-
     /// <summary>
     /// 域名状态，数值与 domains 集合的 state 字段一致
     /// </summary>

@@ -24,8 +24,7 @@ namespace Alnedex.DNS.ControlCore.Data
                 // utf8 is used so non-ASCII setting values survive.
                 mcnsb.AllowZeroDateTime = false;
                 mcnsb.CharacterSet = "utf8";
-                string conn = mcnsb.GetConnectionString(true);
-                return conn;
+                return mcnsb.GetConnectionString(true);
             }
         }
     }

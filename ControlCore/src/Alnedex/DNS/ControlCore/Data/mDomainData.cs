@@ -36,8 +36,6 @@ namespace Alnedex.DNS.ControlCore.Data
         /// </summary>
         public STATECODE AddDomain(string domain, string username, string[] axfrIPs,int grade)
         {
-            StateSet ret = new StateSet();
-
             MongoDatabase database = mongo.GetDatabase();
             MongoCollection collection = database.GetCollection("domains");
             // The existence check and the insert are separate steps, so two concurrent calls for
@@ -53,7 +51,7 @@ namespace Alnedex.DNS.ControlCore.Data
                 BsonDocument bson = new BsonDocument("domain", domain);
                 bson.Add("axfrips", BsonArray.Create(axfrIPs));
                 bson.Add("username", username);
-                bson.Add("state", 1);
+                bson.Add("state", (int)DOMAIN_STATE.ENABLED);
                 bson.Add("grade", grade);
                 // The insert result is not checked; SUCCESS is returned once the call returns
                 // without throwing.
@@ -113,7 +111,7 @@ namespace Alnedex.DNS.ControlCore.Data
             MongoDatabase database = mongo.server.GetDatabase("zone");
             MongoCollection collection = database.GetCollection("domains");
             QueryDocument qdoc = new QueryDocument("domain", domain);
-            UpdateDocument update = new UpdateDocument("$set", new BsonDocument("state", BsonInt32.Create(0)));
+            UpdateDocument update = new UpdateDocument("$set", new BsonDocument("state", BsonInt32.Create((int)DOMAIN_STATE.DISABLED)));
             SafeModeResult result = collection.Update(qdoc, update, SafeMode.True);
             // True when at least one document matched, even if the state was already 0.
             return (result.DocumentsAffected != 0);
@@ -123,7 +121,7 @@ namespace Alnedex.DNS.ControlCore.Data
             MongoDatabase database = mongo.server.GetDatabase("zone");
             MongoCollection collection = database.GetCollection("domains");
             QueryDocument qdoc = new QueryDocument("domain", domain);
-            UpdateDocument update = new UpdateDocument("$set", new BsonDocument("state", BsonInt32.Create(1)));
+            UpdateDocument update = new UpdateDocument("$set", new BsonDocument("state", BsonInt32.Create((int)DOMAIN_STATE.ENABLED)));
             SafeModeResult result = collection.Update(qdoc, update, SafeMode.True);
             return (result.DocumentsAffected != 0);
         }
@@ -135,7 +133,7 @@ namespace Alnedex.DNS.ControlCore.Data
             MongoDatabase database = mongo.server.GetDatabase("zone");
             MongoCollection collection = database.GetCollection("domains");
             QueryDocument qdoc = new QueryDocument("domain", domain);
-            UpdateDocument update = new UpdateDocument("$set", new BsonDocument("state", BsonInt32.Create(-1)));
+            UpdateDocument update = new UpdateDocument("$set", new BsonDocument("state", BsonInt32.Create((int)DOMAIN_STATE.ADMIN_DISABLE)));
             SafeModeResult result = collection.Update(qdoc, update, SafeMode.True);
             return (result.DocumentsAffected != 0);
         }
