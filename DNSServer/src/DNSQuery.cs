@@ -136,7 +136,7 @@ namespace Alnedex.DNS.Server {
                 // The SOA goes in the authority section when nothing was found or authority was
                 // requested; it is added before fillAnswers runs.
                 if ((answer == null || answer.Length == 0) || queryAuthority) {
-                    #region htmlcode
+                    #region fillAuthority
                     fillAuthority(ref domain, ref netMark, ref packetMaker, ref topDomain);
                     #endregion
                 }
